@@ -51,6 +51,7 @@ sealed class Sidecar : IDisposable
         File.WriteAllBytes(Path.Combine(Carpeta, "dedo"), imagen);
         var r = Pedir("{\"cmd\":\"capturar\",\"id\":7,\"timeoutMs\":5000}");
         Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        Assert.Equal(7, r.GetProperty("id").GetInt32());
         return r.GetProperty("plantilla").GetString();
     }
 
@@ -117,10 +118,7 @@ public class ProgramaTests
     {
         using (var s = new Sidecar())
         {
-            File.WriteAllBytes(Path.Combine(s.Carpeta, "dedo"), Dedo(1));
-            var r = s.Pedir("{\"cmd\":\"capturar\",\"id\":5,\"timeoutMs\":5000}");
-            Assert.Equal(5, r.GetProperty("id").GetInt32());
-            Assert.NotEmpty(Convert.FromBase64String(r.GetProperty("plantilla").GetString()));
+            Assert.NotEmpty(Convert.FromBase64String(s.Capturar(Dedo(1))));
             Assert.Equal("tiempo", Codigo(s.Pedir("{\"cmd\":\"capturar\",\"id\":6,\"timeoutMs\":300}")));
         }
         using (var s = new Sidecar(lector: false))
