@@ -126,7 +126,7 @@ static class Programa
 
     /// <summary>
     /// Releases the device, then the cache, then the SDK. Errors are ignored so shutdown always
-    /// finishes.
+    /// finishes. Callers hold Candado, so a capture in progress ends before its device is released.
     /// </summary>
     static void Cerrar()
     {
@@ -166,7 +166,9 @@ static class Programa
     /// </summary>
     static void Capturar(object id, int timeoutMs)
     {
-        // Cleared before the thread starts, so a cancel sent earlier does not stop this capture.
+        // Cleared before the thread starts, so a cancel sent earlier does not stop this capture. A
+        // capture still running when it was sent is first waited for, so that it sees the cancel.
+        if (cancelar && captura != null) captura.Join();
         cancelar = false;
         captura = new Thread(() =>
         {
@@ -282,9 +284,11 @@ static class Programa
         while ((linea = entrada.ReadLine()) != null)
         {
             Dictionary<string, object> req;
-            // A line that is not valid JSON gets no answer, since no id can be read from it.
+            // A line that is not valid JSON, or that is empty or null, gets no answer, since no id
+            // can be read from it.
             try { req = Json.Deserialize<Dictionary<string, object>>(linea); }
             catch { continue; }
+            if (req == null) continue;
 
             object id = req.ContainsKey("id") ? req["id"] : null;
             string cmd = req.ContainsKey("cmd") ? Convert.ToString(req["cmd"]) : "";
@@ -319,7 +323,7 @@ static class Programa
 
                     case "cerrar":
                         cancelar = true;
-                        Cerrar();
+                        lock (Candado) Cerrar();
                         Responder(id, Ok());
                         return 0;
 
@@ -335,7 +339,7 @@ static class Programa
         }
         // End of input is handled like "cerrar".
         cancelar = true;
-        Cerrar();
+        lock (Candado) Cerrar();
         return 0;
     }
 }

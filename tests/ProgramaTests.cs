@@ -129,14 +129,22 @@ public class ProgramaTests
     public void Cancelar()
     {
         using var s = new Sidecar();
+        // A first answer, so that the answer to the cancel is written without delay.
+        s.Pedir("{\"cmd\":\"estado\",\"id\":0}");
         s.Enviar("{\"cmd\":\"capturar\",\"id\":1,\"timeoutMs\":60000}");
         s.Enviar("{\"cmd\":\"cancelar\",\"id\":2}");
-        // The two answers may come in either order.
+        // A capture asked for right after the cancel is not cancelled with the first one.
+        s.Enviar("{\"cmd\":\"capturar\",\"id\":3,\"timeoutMs\":5000}");
+        // The first two answers may come in either order.
         JsonElement r1 = s.Leer(), r2 = s.Leer();
         if (r1.GetProperty("id").GetInt32() == 2) (r1, r2) = (r2, r1);
         Assert.Equal(1, r1.GetProperty("id").GetInt32());
         Assert.Equal("cancelado", Codigo(r1));
         Assert.True(r2.GetProperty("ok").GetBoolean());
+        File.WriteAllBytes(Path.Combine(s.Carpeta, "dedo"), Dedo(1));
+        var r3 = s.Leer();
+        Assert.Equal(3, r3.GetProperty("id").GetInt32());
+        Assert.True(r3.GetProperty("ok").GetBoolean(), r3.ToString());
     }
 
     [Fact]
@@ -184,6 +192,8 @@ public class ProgramaTests
         using var s = new Sidecar();
         Assert.Equal("comando", Codigo(s.Pedir("{\"cmd\":\"volar\",\"id\":1}")));
         s.Enviar("esto no es JSON");
+        s.Enviar("");
+        s.Enviar("null");
         var r = s.Pedir("{\"cmd\":\"comparar\",\"id\":2,\"a\":\"AAAA\"}");
         Assert.Equal(2, r.GetProperty("id").GetInt32());
         Assert.Equal("falla", Codigo(r));
