@@ -160,7 +160,7 @@ static class Programa
     }
 
     /// <summary>
-    /// This returns at once and the answer comes later from the capture thread, under the same id.
+    /// This does not wait for the finger: the answer comes later from the capture thread, under the same id.
     /// That keeps the main loop free to read "cancelar". The thread holds Candado for the whole
     /// wait, so estado, comparar and fusionar block until the capture ends.
     /// </summary>
