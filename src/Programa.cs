@@ -126,17 +126,20 @@ static class Programa
 
     /// <summary>
     /// Releases the device, then the cache, then the SDK. Errors are ignored so shutdown always
-    /// finishes. Callers hold Candado, so a capture in progress ends before its device is released.
+    /// finishes. Candado is held, so a capture in progress ends before its device is released.
     /// </summary>
     static void Cerrar()
     {
-        try
+        lock (Candado)
         {
-            if (dispositivo != IntPtr.Zero) { ZkFingerprintNative.ZKFPM_CloseDevice(dispositivo); dispositivo = IntPtr.Zero; }
-            if (db != IntPtr.Zero) { ZkFingerprintNative.ZKFPM_DBFree(db); db = IntPtr.Zero; }
-            if (iniciado) { ZkFingerprintNative.ZKFPM_Terminate(); iniciado = false; }
+            try
+            {
+                if (dispositivo != IntPtr.Zero) { ZkFingerprintNative.ZKFPM_CloseDevice(dispositivo); dispositivo = IntPtr.Zero; }
+                if (db != IntPtr.Zero) { ZkFingerprintNative.ZKFPM_DBFree(db); db = IntPtr.Zero; }
+                if (iniciado) { ZkFingerprintNative.ZKFPM_Terminate(); iniciado = false; }
+            }
+            catch { }
         }
-        catch { }
     }
 
     // ----------------------------------------------------------- comandos
@@ -160,9 +163,9 @@ static class Programa
     }
 
     /// <summary>
-    /// This does not wait for the finger: the answer comes later from the capture thread, under the same id.
-    /// That keeps the main loop free to read "cancelar". The thread holds Candado for the whole
-    /// wait, so estado, comparar and fusionar block until the capture ends.
+    /// This does not wait for the finger: the answer comes later from the capture thread, under
+    /// the same id. That keeps the main loop free to read "cancelar". The thread holds Candado for
+    /// the whole wait, so estado, comparar and fusionar block until the capture ends.
     /// </summary>
     static void Capturar(object id, int timeoutMs)
     {
@@ -323,7 +326,7 @@ static class Programa
 
                     case "cerrar":
                         cancelar = true;
-                        lock (Candado) Cerrar();
+                        Cerrar();
                         Responder(id, Ok());
                         return 0;
 
@@ -339,7 +342,7 @@ static class Programa
         }
         // End of input is handled like "cerrar".
         cancelar = true;
-        lock (Candado) Cerrar();
+        Cerrar();
         return 0;
     }
 }

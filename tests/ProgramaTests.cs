@@ -44,11 +44,16 @@ sealed class Sidecar : IDisposable
     }
 
     /// <summary>
-    /// Puts the image on the reader as a finger, captures it and returns the template.
+    /// Puts the image on the reader as a finger.
+    /// </summary>
+    public void Poner(byte[] imagen) => File.WriteAllBytes(Path.Combine(Carpeta, "dedo"), imagen);
+
+    /// <summary>
+    /// Puts the image on the reader, captures it and returns the template.
     /// </summary>
     public string Capturar(byte[] imagen)
     {
-        File.WriteAllBytes(Path.Combine(Carpeta, "dedo"), imagen);
+        Poner(imagen);
         var r = Pedir("{\"cmd\":\"capturar\",\"id\":7,\"timeoutMs\":5000}");
         Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
         Assert.Equal(7, r.GetProperty("id").GetInt32());
@@ -141,7 +146,7 @@ public class ProgramaTests
         Assert.Equal(1, r1.GetProperty("id").GetInt32());
         Assert.Equal("cancelado", Codigo(r1));
         Assert.True(r2.GetProperty("ok").GetBoolean());
-        File.WriteAllBytes(Path.Combine(s.Carpeta, "dedo"), Dedo(1));
+        s.Poner(Dedo(1));
         var r3 = s.Leer();
         Assert.Equal(3, r3.GetProperty("id").GetInt32());
         Assert.True(r3.GetProperty("ok").GetBoolean(), r3.ToString());
