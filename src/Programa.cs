@@ -74,7 +74,7 @@ static class Programa
         try
         {
             int r = ZkFingerprintNative.ZKFPM_Init();
-            if (r != 0 && r != 1)
+            if (r != ZkFingerprintNative.OK && r != 1)
             {
                 detalleSdk = "ZKFPM_Init=" + r;
                 return false;
